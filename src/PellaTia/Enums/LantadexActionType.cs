@@ -1,0 +1,9 @@
+namespace PellaTia
+{
+    public enum LantadexActionType
+    {
+        Child,
+       
+        CustomButton
+    }
+}

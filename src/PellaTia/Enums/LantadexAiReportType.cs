@@ -1,0 +1,8 @@
+namespace PellaTia
+{
+    public enum LantadexAiReportType { 
+    Pdf = 1,
+    Html = 2,
+    Xlsx = 3
+    }
+}

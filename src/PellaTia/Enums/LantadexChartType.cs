@@ -1,0 +1,10 @@
+namespace PellaTia
+{
+    public enum LantadexChartType
+    {
+        None,
+        Bar,
+        Pie,
+        Line
+    }
+}

@@ -1,0 +1,11 @@
+namespace PellaTia
+{
+    public enum LantadexFunctionResultType
+    {
+        Message,
+        Data,
+        Map,
+        Browse,
+        HTML
+    }
+}

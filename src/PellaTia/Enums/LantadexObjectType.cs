@@ -1,0 +1,10 @@
+namespace PellaTia
+{
+    public enum LantadexObjectType
+    {
+        DataEntry,
+     Report,
+    Function,
+    Dashboard
+    }
+}

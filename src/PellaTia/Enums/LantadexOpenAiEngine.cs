@@ -1,0 +1,9 @@
+namespace PellaTia
+{
+    public enum LantadexOpenAiEngine
+    {
+        Davinci,
+        GPT,
+        DALLE
+    }
+}

@@ -1,0 +1,13 @@
+using System;
+
+namespace PellaTia
+{
+    public enum LantadexParamType
+    {
+        Text,
+        Numeric,
+        DateTime,
+        Combobox,
+        Checkbox
+    }
+}
