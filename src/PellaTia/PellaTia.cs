@@ -41,6 +41,21 @@ namespace PellaTia
         public string Query { get; set; }
     }
 
+    public class LantadexUserInfo
+    {
+        public string Username { get; set; }
+        public string Password { get; set; }
+        public string FirstName { get; set; }
+        public string LastName { get; set; }
+        public string Email { get; set; }
+        public string Phone { get; set; }
+        public bool AiReports { get; set; }
+        public bool AiTranscription { get; set; }
+        public bool AiScanner { get; set; }
+        public bool AiAssistant { get; set; }
+        public bool AiImages { get; set; }
+    }
+
     public class LantadexProject
     {
         public string Name { get; set; }

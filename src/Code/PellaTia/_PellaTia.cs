@@ -158,7 +158,7 @@ namespace PellaTia
                                 }
                                 element.Category = val.Split('|')[1];
                                 element.Image = val.Split('|')[2];
-                                element.ReadOnly = bool.Parse(val.Split('|')[3]);
+                                element.ReadOnly = bool.TryParse(val.Split('|')[3], out var readOnly) && readOnly;
                                 ret.Add(element);
                             }
                         }

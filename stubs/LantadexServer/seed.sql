@@ -1,0 +1,41 @@
+-- Stand-in for the Lantadex server, written for the PellaTia library: the state it starts with.
+-- Users and sign-in. The Ai flags are paid services: nothing here turns one on.
+CREATE TABLE Users (Username TEXT PRIMARY KEY, Password TEXT NOT NULL, FirstName TEXT, LastName TEXT, Email TEXT, Phone TEXT,
+  Active BOOLEAN NOT NULL DEFAULT 0, ActivationCode TEXT, Balance DECIMAL NOT NULL DEFAULT 0,
+  AiReports BOOLEAN NOT NULL DEFAULT 0, AiTranscription BOOLEAN NOT NULL DEFAULT 0, AiScanner BOOLEAN NOT NULL DEFAULT 0,
+  AiAssistant BOOLEAN NOT NULL DEFAULT 0, AiImages BOOLEAN NOT NULL DEFAULT 0);
+CREATE TABLE Tokens (Token TEXT PRIMARY KEY, Username TEXT NOT NULL);
+INSERT INTO Users (Username, Password, FirstName, LastName, Email, Phone, Active)
+  VALUES ('demo', 'demo123', 'Demo', 'User', 'demo@example.com', '+30 210 0000000', 1);
+
+-- Projects and their objects. A DataEntry object is the table of its name.
+-- Flag: "true"/"false" (read-only) for DataEntry, Report and Function; the chart type for a Dashboard.
+-- Sql: what a Report, Dashboard or Function runs.
+CREATE TABLE Projects (Name TEXT PRIMARY KEY, Image TEXT NOT NULL);
+CREATE TABLE Objects (Project TEXT NOT NULL, Name TEXT NOT NULL, Type TEXT NOT NULL, Category TEXT NOT NULL,
+  Image TEXT NOT NULL, Flag TEXT NOT NULL, Sql TEXT, PRIMARY KEY (Project, Name));
+INSERT INTO Projects VALUES ('Sales', 'sales.png'), ('Inventory', 'inventory.png');
+INSERT INTO Objects VALUES
+  ('Sales', 'Countries', 'DataEntry', 'Setup', 'countries.png', 'true', NULL),
+  ('Sales', 'Customers', 'DataEntry', 'Customers', 'customers.png', 'false', NULL),
+  ('Sales', 'Orders', 'DataEntry', 'Customers', 'orders.png', 'false', NULL),
+  ('Sales', 'SalesReport', 'Report', 'Reports', 'report.png', 'true', NULL),
+  ('Sales', 'SalesByCountry', 'Dashboard', 'Dashboards', 'chart.png', 'Bar', NULL),
+  ('Sales', 'OrderTotal', 'Function', 'Functions', 'function.png', 'false', NULL),
+  ('Inventory', 'Products', 'DataEntry', 'Stock', 'products.png', 'false', NULL);
+
+-- The projects' data.
+CREATE TABLE Countries (Id INTEGER PRIMARY KEY, Name TEXT NOT NULL);
+CREATE TABLE Customers (Id INTEGER PRIMARY KEY, Name TEXT NOT NULL, Country INTEGER NOT NULL REFERENCES Countries (Id),
+  Active BOOLEAN NOT NULL, Since DATE NOT NULL, Photo BLOB NOT NULL, Balance DECIMAL NOT NULL);
+CREATE TABLE Orders (Id INTEGER PRIMARY KEY, CustomerId INTEGER NOT NULL REFERENCES Customers (Id), OrderDate DATE NOT NULL,
+  Amount DECIMAL NOT NULL);
+CREATE TABLE Products (Id INTEGER PRIMARY KEY, Name TEXT NOT NULL, Stock INTEGER NOT NULL, Price DECIMAL NOT NULL);
+INSERT INTO Countries VALUES (1, 'Greece'), (2, 'Italy'), (3, 'Spain');
+INSERT INTO Customers VALUES
+  (1, 'Nikos Papadopoulos', 1, 1, '2021-03-15', X'89504E470D0A1A0A', 150.25),
+  (2, 'Giulia Rossi', 2, 1, '2022-07-01', X'89504E470D0A1A0A', 80.00),
+  (3, 'Carlos Garcia', 3, 0, '2023-11-20', X'89504E470D0A1A0A', 0.50);
+INSERT INTO Orders VALUES (1, 1, '2024-01-10', 100.00), (2, 1, '2024-02-05', 250.50), (3, 2, '2024-02-18', 75.00),
+  (4, 2, '2024-03-02', 40.25);
+INSERT INTO Products VALUES (1, 'Olive oil', 120, 8.90), (2, 'Feta', 45, 6.40);
