@@ -88,6 +88,10 @@ namespace PellaTia
         public string RefId { get; set; }
         public string RefDisplayField { get; set; }
      
+        public override string ToString()
+        {
+            return Value?.ToString();
+        }
     }
 
 

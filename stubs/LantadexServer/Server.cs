@@ -70,6 +70,7 @@ public static partial class Server
                 .ToDictionary(r => (string)r[0], r => r[1])
         });
 
+        MapData(app);
         app.Start();
         return app;
     }

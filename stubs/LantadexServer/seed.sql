@@ -20,9 +20,23 @@ INSERT INTO Objects VALUES
   ('Sales', 'Customers', 'DataEntry', 'Customers', 'customers.png', 'false', NULL),
   ('Sales', 'Orders', 'DataEntry', 'Customers', 'orders.png', 'false', NULL),
   ('Sales', 'SalesReport', 'Report', 'Reports', 'report.png', 'true', NULL),
-  ('Sales', 'SalesByCountry', 'Dashboard', 'Dashboards', 'chart.png', 'Bar', NULL),
+  ('Sales', 'SalesByCountry', 'Dashboard', 'Dashboards', 'chart.png', 'Bar',
+    'SELECT co.Name AS Country, SUM(o.Amount) AS Amount FROM Orders o JOIN Customers c ON c.Id = o.CustomerId
+     JOIN Countries co ON co.Id = c.Country GROUP BY co.Id ORDER BY co.Id'),
   ('Sales', 'OrderTotal', 'Function', 'Functions', 'function.png', 'false', NULL),
   ('Inventory', 'Products', 'DataEntry', 'Stock', 'products.png', 'false', NULL);
+
+-- An object's params; Choices lists (Description, Id) from the data, NULL for a free param.
+CREATE TABLE Params (Project TEXT NOT NULL, Object TEXT NOT NULL, Name TEXT NOT NULL, Choices TEXT);
+INSERT INTO Params VALUES ('Sales', 'Customers', 'Country', 'SELECT Name, Id FROM Countries ORDER BY Id'),
+  ('Sales', 'Customers', 'Name', NULL);
+
+-- An object's actions: a child action names the child object and the linked columns ("|" between several);
+-- a custom button has "CB" in ForeignTable, ForeignColumns and LocalColumns. Image is base64.
+CREATE TABLE Actions (Project TEXT NOT NULL, Object TEXT NOT NULL, Caption TEXT NOT NULL, ForeignTable TEXT NOT NULL,
+  ForeignColumns TEXT NOT NULL, LocalColumns TEXT NOT NULL, Image TEXT NOT NULL);
+INSERT INTO Actions VALUES ('Sales', 'Customers', 'Orders', 'Orders', 'CustomerId', 'Id', 'iVBORw0KGgo='),
+  ('Sales', 'Customers', 'Greet', 'CB', 'CB', 'CB', 'iVBORw0KGgo=');
 
 -- The projects' data.
 CREATE TABLE Countries (Id INTEGER PRIMARY KEY, Name TEXT NOT NULL);

@@ -462,6 +462,11 @@ namespace PellaTia
                             int.TryParse(val.ToString(), out z);
                             val = z;
                         }
+                        else if (props[propsIndex[ind]].PropertyType == typeof(LantadexReferenceField))
+                        {
+                            var rf = (LantadexReferenceField)props[propsIndex[ind]].GetValue(objDef);
+                            val = new LantadexReferenceField() { Name = rf.Name, Value = val, RefTable = rf.RefTable, RefId = rf.RefId, RefDisplayField = rf.RefDisplayField };
+                        }
 
                         try
                         {
@@ -1079,6 +1084,11 @@ namespace PellaTia
                             {
                                 val2 = null;
                             }
+                        }
+                        else if (props[propsIndex[ind]].PropertyType == typeof(LantadexReferenceField))
+                        {
+                            var rf = (LantadexReferenceField)props[propsIndex[ind]].GetValue(objDef);
+                            val2 = new LantadexReferenceField() { Name = rf.Name, Value = val2, RefTable = rf.RefTable, RefId = rf.RefId, RefDisplayField = rf.RefDisplayField };
                         }
 
                         try
