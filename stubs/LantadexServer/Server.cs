@@ -1,6 +1,7 @@
 // Stand-in for the Lantadex server, written for the PellaTia library: its start, its state (one in-memory
 // SQLite database built from seed.sql), sign-in, and the routes for users and projects.
 using System.Security.Cryptography;
+using System.Text.Encodings.Web;
 using Microsoft.Data.Sqlite;
 
 namespace LantadexServer;
@@ -14,7 +15,11 @@ public static partial class Server
     {
         var builder = WebApplication.CreateBuilder(args);
         if (string.IsNullOrEmpty(builder.Configuration["urls"])) builder.WebHost.UseUrls("http://127.0.0.1:5080");
-        builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.PropertyNamingPolicy = null);
+        builder.Services.ConfigureHttpJsonOptions(o =>
+        {
+            o.SerializerOptions.PropertyNamingPolicy = null;
+            o.SerializerOptions.Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping; // the client strips quotes and reads base64 as it stands
+        });
         var app = builder.Build();
         Db = new SqliteConnection("Data Source=:memory:");
         Db.Open();
@@ -71,6 +76,7 @@ public static partial class Server
         });
 
         MapData(app);
+        MapReports(app);
         app.Start();
         return app;
     }

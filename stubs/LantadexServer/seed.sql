@@ -10,33 +10,57 @@ INSERT INTO Users (Username, Password, FirstName, LastName, Email, Phone, Active
 
 -- Projects and their objects. A DataEntry object is the table of its name.
 -- Flag: "true"/"false" (read-only) for DataEntry, Report and Function; the chart type for a Dashboard.
--- Sql: what a Report, Dashboard or Function runs.
+-- Sql: what a Report, Dashboard or Function runs, its params bound by name (a Function's params are its @names).
+-- Kind: what a Function answers: Message (its first cell), Map, Browse, Data (its rows) or Html (its rows as a table).
 CREATE TABLE Projects (Name TEXT PRIMARY KEY, Image TEXT NOT NULL);
 CREATE TABLE Objects (Project TEXT NOT NULL, Name TEXT NOT NULL, Type TEXT NOT NULL, Category TEXT NOT NULL,
-  Image TEXT NOT NULL, Flag TEXT NOT NULL, Sql TEXT, PRIMARY KEY (Project, Name));
+  Image TEXT NOT NULL, Flag TEXT NOT NULL, Sql TEXT, Kind TEXT, PRIMARY KEY (Project, Name));
 INSERT INTO Projects VALUES ('Sales', 'sales.png'), ('Inventory', 'inventory.png');
 INSERT INTO Objects VALUES
-  ('Sales', 'Countries', 'DataEntry', 'Setup', 'countries.png', 'true', NULL),
-  ('Sales', 'Customers', 'DataEntry', 'Customers', 'customers.png', 'false', NULL),
-  ('Sales', 'Orders', 'DataEntry', 'Customers', 'orders.png', 'false', NULL),
-  ('Sales', 'SalesReport', 'Report', 'Reports', 'report.png', 'true', NULL),
+  ('Sales', 'Countries', 'DataEntry', 'Setup', 'countries.png', 'true', NULL, NULL),
+  ('Sales', 'Customers', 'DataEntry', 'Customers', 'customers.png', 'false', NULL, NULL),
+  ('Sales', 'Orders', 'DataEntry', 'Customers', 'orders.png', 'false', NULL, NULL),
+  ('Sales', 'SalesReport', 'Report', 'Reports', 'report.png', 'true',
+    'SELECT o.Id, c.Name AS Customer, co.Name AS Country, o.OrderDate, o.Amount FROM Orders o
+     JOIN Customers c ON c.Id = o.CustomerId JOIN Countries co ON co.Id = c.Country WHERE c.Country = @Country ORDER BY o.Id', NULL),
   ('Sales', 'SalesByCountry', 'Dashboard', 'Dashboards', 'chart.png', 'Bar',
     'SELECT co.Name AS Country, SUM(o.Amount) AS Amount FROM Orders o JOIN Customers c ON c.Id = o.CustomerId
-     JOIN Countries co ON co.Id = c.Country GROUP BY co.Id ORDER BY co.Id'),
-  ('Sales', 'OrderTotal', 'Function', 'Functions', 'function.png', 'false', NULL),
-  ('Inventory', 'Products', 'DataEntry', 'Stock', 'products.png', 'false', NULL);
+     JOIN Countries co ON co.Id = c.Country GROUP BY co.Id ORDER BY co.Id', NULL),
+  ('Sales', 'OrderTotal', 'Function', 'Functions', 'function.png', 'false',
+    'SELECT ''Total: '' || (@Quantity_numeric * @Price_numeric)', 'Message'),
+  ('Sales', 'CustomerAddress', 'Function', 'Functions', 'function.png', 'false',
+    'SELECT c.Name || '', '' || co.Name FROM Customers c JOIN Countries co ON co.Id = c.Country
+     WHERE c.Name LIKE @Customer || ''%''', 'Map'),
+  ('Sales', 'OrdersSince', 'Function', 'Functions', 'function.png', 'false',
+    'SELECT ''https://example.com/orders?since='' || @Since_datetime || ''&count='' || COUNT(*) FROM Orders
+     WHERE OrderDate >= @Since_datetime', 'Browse'),
+  ('Sales', 'CountrySales', 'Function', 'Functions', 'function.png', 'true',
+    'SELECT c.Name, SUM(o.Amount) AS Amount FROM Orders o JOIN Customers c ON c.Id = o.CustomerId
+     JOIN Countries co ON co.Id = c.Country WHERE co.Name = @Country_Greece_Italy_Spain GROUP BY c.Id ORDER BY c.Id', 'Data'),
+  ('Sales', 'CustomerList', 'Function', 'Functions', 'function.png', 'true',
+    'SELECT Name, Since FROM Customers WHERE Active = (@Active_checkbox = ''true'') ORDER BY Id', 'Html'),
+  ('Inventory', 'Products', 'DataEntry', 'Stock', 'products.png', 'false', NULL, NULL);
 
 -- An object's params; Choices lists (Description, Id) from the data, NULL for a free param.
 CREATE TABLE Params (Project TEXT NOT NULL, Object TEXT NOT NULL, Name TEXT NOT NULL, Choices TEXT);
 INSERT INTO Params VALUES ('Sales', 'Customers', 'Country', 'SELECT Name, Id FROM Countries ORDER BY Id'),
-  ('Sales', 'Customers', 'Name', NULL);
+  ('Sales', 'Customers', 'Name', NULL), ('Sales', 'SalesReport', 'Country', 'SELECT Name, Id FROM Countries ORDER BY Id');
 
 -- An object's actions: a child action names the child object and the linked columns ("|" between several);
--- a custom button has "CB" in ForeignTable, ForeignColumns and LocalColumns. Image is base64.
+-- a custom button has "CB" in ForeignTable, ForeignColumns and LocalColumns, and runs its Sql as a Function of its
+-- Kind does, with the current object's properties and its params bound by name (its params: its @names that are
+-- no column of the object). Image is base64.
 CREATE TABLE Actions (Project TEXT NOT NULL, Object TEXT NOT NULL, Caption TEXT NOT NULL, ForeignTable TEXT NOT NULL,
-  ForeignColumns TEXT NOT NULL, LocalColumns TEXT NOT NULL, Image TEXT NOT NULL);
-INSERT INTO Actions VALUES ('Sales', 'Customers', 'Orders', 'Orders', 'CustomerId', 'Id', 'iVBORw0KGgo='),
-  ('Sales', 'Customers', 'Greet', 'CB', 'CB', 'CB', 'iVBORw0KGgo=');
+  ForeignColumns TEXT NOT NULL, LocalColumns TEXT NOT NULL, Image TEXT NOT NULL, Sql TEXT, Kind TEXT);
+INSERT INTO Actions VALUES ('Sales', 'Customers', 'Orders', 'Orders', 'CustomerId', 'Id', 'iVBORw0KGgo=', NULL, NULL),
+  ('Sales', 'Customers', 'Greet', 'CB', 'CB', 'CB', 'iVBORw0KGgo=', 'SELECT ''Dear '' || @Name || '', '' || @Message', 'Message'),
+  ('Sales', 'Customers', 'Locate', 'CB', 'CB', 'CB', 'iVBORw0KGgo=',
+    'SELECT @Name || '', '' || Name || '' '' || @Zoom FROM Countries WHERE Id = @Country', 'Map');
+
+-- AI prompt templates of a project.
+CREATE TABLE PromptTemplates (Project TEXT NOT NULL, Description TEXT NOT NULL, Prompt TEXT NOT NULL, Image TEXT NOT NULL);
+INSERT INTO PromptTemplates VALUES ('Sales', 'Orders report', 'List all Orders with their amounts', 'orders.png'),
+  ('Sales', 'Customers report', 'Show the Customers and their balance', 'customers.png');
 
 -- The projects' data.
 CREATE TABLE Countries (Id INTEGER PRIMARY KEY, Name TEXT NOT NULL);

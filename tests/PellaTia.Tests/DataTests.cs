@@ -89,7 +89,7 @@ public class DataTests(ServerFixture server)
         var actions = client.GetActions("Sales", "Customers");
         var orders = actions.Single(a => a.ActionType == LantadexActionType.Child);
         Assert.Equal(("Orders", "CustomerId", "Id"), (orders.ForeignTable, orders.ForeignColumns.Single(), orders.LocalColumns.Single()));
-        Assert.Equal("Greet", actions.Single(a => a.ActionType == LantadexActionType.CustomButton).Caption);
+        Assert.Equal(["Greet", "Locate"], actions.Where(a => a.ActionType == LantadexActionType.CustomButton).Select(a => a.Caption));
 
         var giulia = client.GetData("Sales", "Customers", "Id=2").Rows[0];
         var rows = client.GetChildData("Sales", orders, giulia).Rows.Cast<DataRow>();

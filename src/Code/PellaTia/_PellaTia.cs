@@ -1626,7 +1626,7 @@ namespace PellaTia
                         ret.Content = resp2.Split("BROWSE:")[1];
                     }
 
-                    if (resp2.StartsWith("DATA:"))
+                    else if (resp2.StartsWith("DATA:"))
                     {
                         ret.ResultType = LantadexFunctionResultType.Data;
                         ret.Content = resp2.Split("DATA:")[1].FromBase64StringToString();
@@ -1729,7 +1729,7 @@ namespace PellaTia
                         ret.ResultType = LantadexFunctionResultType.Browse;
                         ret.Content = resp2.Split("BROWSE:")[1];
                     }
-                    if (resp2.StartsWith("DATA:"))
+                    else if (resp2.StartsWith("DATA:"))
                     {
                         ret.ResultType = LantadexFunctionResultType.Data;
                         ret.Content = resp2.Split("DATA:")[1].FromBase64StringToString();
