@@ -73,8 +73,8 @@ public static partial class Server
         {
             "Map" => "MAP:" + first,
             "Browse" => "BROWSE:" + first,
-            "Data" => "DATA:" + Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(rows))),
-            "Html" => "HTML:" + Convert.ToBase64String(Encoding.UTF8.GetBytes(Html(rows))),
+            "Data" => "DATA:" + Base64(JsonSerializer.Serialize(rows)),
+            "Html" => "HTML:" + Base64(Html(rows)),
             _ => first
         };
     }
@@ -85,8 +85,10 @@ public static partial class Server
     static List<string> Lines(List<Dictionary<string, object>> rows) =>
         rows.Take(1).Select(r => string.Join(" | ", r.Keys)).Concat(rows.Select(r => string.Join(" | ", r.Values.Select(Text)))).ToList();
 
-    static string Html(List<Dictionary<string, object>> rows) =>
-        "<html><body><table>" + string.Concat(rows.Take(1).Select(r => "<tr>" + string.Concat(r.Keys.Select(k => $"<th>{WebUtility.HtmlEncode(k)}</th>")) + "</tr>"))
+    // An HTML table of the rows; accent colours its header row, dark gives a dark page.
+    static string Html(List<Dictionary<string, object>> rows, string accent = null, bool dark = false) =>
+        (dark ? "<html><body style=\"background:#1e1e1e;color:#eeeeee\">" : "<html><body>") + "<table>"
+        + string.Concat(rows.Take(1).Select(r => (string.IsNullOrEmpty(accent) ? "<tr>" : $"<tr style=\"background:{WebUtility.HtmlEncode(accent)}\">") + string.Concat(r.Keys.Select(k => $"<th>{WebUtility.HtmlEncode(k)}</th>")) + "</tr>"))
         + string.Concat(rows.Select(r => "<tr>" + string.Concat(r.Values.Select(v => $"<td>{WebUtility.HtmlEncode(Text(v))}</td>")) + "</tr>")) + "</table></body></html>";
 
     static string Svg(List<Dictionary<string, object>> rows)

@@ -77,6 +77,7 @@ public static partial class Server
 
         MapData(app);
         MapReports(app);
+        MapAi(app);
         app.Start();
         return app;
     }

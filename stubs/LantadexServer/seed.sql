@@ -62,6 +62,10 @@ CREATE TABLE PromptTemplates (Project TEXT NOT NULL, Description TEXT NOT NULL, 
 INSERT INTO PromptTemplates VALUES ('Sales', 'Orders report', 'List all Orders with their amounts', 'orders.png'),
   ('Sales', 'Customers report', 'Show the Customers and their balance', 'customers.png');
 
+-- AI reports: the prompts and queries asked for, and the reports saved.
+CREATE TABLE AiLogs (Project TEXT NOT NULL, Prompt TEXT NOT NULL, Query TEXT NOT NULL);
+CREATE TABLE SavedReports (Project TEXT NOT NULL, Prompt TEXT NOT NULL, Category TEXT, Query TEXT NOT NULL);
+
 -- The projects' data.
 CREATE TABLE Countries (Id INTEGER PRIMARY KEY, Name TEXT NOT NULL);
 CREATE TABLE Customers (Id INTEGER PRIMARY KEY, Name TEXT NOT NULL, Country INTEGER NOT NULL REFERENCES Countries (Id),
