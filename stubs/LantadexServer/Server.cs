@@ -78,6 +78,7 @@ public static partial class Server
         MapData(app);
         MapReports(app);
         MapAi(app);
+        MapAccounts(app);
         app.Start();
         return app;
     }

@@ -66,6 +66,15 @@ INSERT INTO PromptTemplates VALUES ('Sales', 'Orders report', 'List all Orders w
 CREATE TABLE AiLogs (Project TEXT NOT NULL, Prompt TEXT NOT NULL, Query TEXT NOT NULL);
 CREATE TABLE SavedReports (Project TEXT NOT NULL, Prompt TEXT NOT NULL, Category TEXT, Query TEXT NOT NULL);
 
+-- Notifications for every user, and which of them each user has fetched.
+CREATE TABLE Notifications (Id INTEGER PRIMARY KEY, Message TEXT NOT NULL, Time TEXT NOT NULL);
+CREATE TABLE Fetched (Username TEXT NOT NULL, NotificationId INTEGER NOT NULL);
+
+-- Top-up, a billing stand-in: the top-ups begun, and the payments. Nothing here or in the stand-in marks a payment
+-- paid; a paid payment is credited once.
+CREATE TABLE TopUps (Username TEXT NOT NULL, Time TEXT NOT NULL);
+CREATE TABLE Payments (PayId TEXT PRIMARY KEY, Paid BOOLEAN NOT NULL DEFAULT 0, Credited BOOLEAN NOT NULL DEFAULT 0);
+
 -- The projects' data.
 CREATE TABLE Countries (Id INTEGER PRIMARY KEY, Name TEXT NOT NULL);
 CREATE TABLE Customers (Id INTEGER PRIMARY KEY, Name TEXT NOT NULL, Country INTEGER NOT NULL REFERENCES Countries (Id),
