@@ -44,6 +44,7 @@ public class DataTests(ServerFixture server)
         var giulia = client.GetData<Customer>("Sales", "Customers", "Id=2").Single();
         Assert.Equal(("Giulia Rossi", true, new DateTime(2022, 7, 1), 80m), (giulia.Name, giulia.Active, giulia.Since, giulia.Balance));
 
+        Assert.Contains("\"Country\":\"REF:Countries:Id:Name:0\"", client.GetObjectDefAsJson("Sales", "Customers"));
         var definition = client.GetObjectDef("Sales", "Customers").GetType();
         Assert.Equal(typeof(int), definition.GetProperty("Id").PropertyType);
         Assert.Equal(typeof(decimal), definition.GetProperty("Balance").PropertyType);
