@@ -66,7 +66,7 @@ public static partial class Server
         });
     }
 
-    // An account's fields, posted as a JSON object that the client wraps in quotes.
+    // An account's fields, posted as a JSON object that the client sends as a JSON string.
     static async Task<Dictionary<string, string>> Account(HttpRequest request) =>
         JsonSerializer.Deserialize<Dictionary<string, string>>(await Body(request));
 }

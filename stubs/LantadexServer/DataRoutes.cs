@@ -114,13 +114,8 @@ public static partial class Server
         return ret;
     }
 
-    // A posted body as the client sends it: its text wrapped in quotes.
-    static async Task<string> Body(HttpRequest request)
-    {
-        var body = (await new StreamReader(request.Body).ReadToEndAsync()).Trim();
-        return body.Length > 1 && body[0] == '"' && body[^1] == '"' ? body[1..^1] : body;
-    }
+    // A posted body as the client sends it: its text as a JSON string.
+    static async Task<string> Body(HttpRequest request) => JsonSerializer.Deserialize<string>(await new StreamReader(request.Body).ReadToEndAsync());
 
-    // Base64 from a body or a query value, where ASP.NET has turned '+' into a space.
-    static string FromBase64(string text) => Encoding.UTF8.GetString(Convert.FromBase64String(text.Replace(' ', '+')));
+    static string FromBase64(string text) => Encoding.UTF8.GetString(Convert.FromBase64String(text));
 }

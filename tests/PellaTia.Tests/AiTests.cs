@@ -32,19 +32,19 @@ public class AiTests(ServerFixture server)
         Assert.Equal("No permission to use AiReport services", Assert.Throws<Exception>(() => client.GetAiReportAsHtml("Sales", "all orders", "", "")).Message);
         Run("AiReports", () =>
         {
-            var pdf = Encoding.Latin1.GetString(client.GetAiReport("Sales", "Show all orders", "", "").ToArray());
+            var pdf = new StreamReader(client.GetAiReport("Sales", "Show all orders", "", ""), Encoding.Latin1).ReadToEnd();
             Assert.StartsWith("%PDF-", pdf);
             Assert.Contains("(2 | 1 | 2024-02-05 | 250.5) '", pdf);
             var html = client.GetAiReportAsHtml("Sales", "Orders by amount", "orange", "true");
             Assert.Contains("<td>250.5</td>", html);
             Assert.Contains("<tr style=\"background:orange\"><th>Id</th>", html);
             Assert.Contains("background:#1e1e1e", html);
-            var xlsx = client.GetAiReportAsXls("Sales", "the orders as a sheet");
+            var xlsx = client.GetAiReportAsXls("Sales", "the orders & totals as a sheet");
             Assert.Equal(("Amount", "250.5"), (Xlsx(xlsx, 1, 4), Xlsx(xlsx, 3, 4)));
             Assert.Throws<Exception>(() => client.GetAiReportAsHtml("Sales", "the weather", "", ""));
         });
         var log = client.GetAiReportLogs("Sales").Last();
-        Assert.Equal(("the orders as a sheet", "SELECT * FROM \"Orders\""), (log.Prompt, log.Query));
+        Assert.Equal(("the orders & totals as a sheet", "SELECT * FROM \"Orders\""), (log.Prompt, log.Query));
     }
 
     [Fact]

@@ -102,6 +102,10 @@ public class DataTests(ServerFixture server)
         var asObjects = client.GetChildDataAsObjects("Sales", orders, new Customer { Id = 1 });
         Assert.All(asObjects, o => Assert.Equal("1", o.GetProperty("CustomerId").GetValue(o).ToString()));
         Assert.Equal(2, asObjects.Count);
+
+        var sameOrder = new LantadexAction { ActionType = LantadexActionType.Child, ForeignTable = "Orders", ForeignColumns = ["CustomerId", "Id"], LocalColumns = ["CustomerId", "Id"] };
+        Assert.Equal([2], client.GetChildData<Order>("Sales", sameOrder, new Order { CustomerId = 1, Id = 2 }).Select(o => o.Id));
+        Assert.Single(client.GetChildDataAsObjects("Sales", sameOrder, new Order { CustomerId = 1, Id = 2 }));
     }
 
     [Fact]
@@ -131,6 +135,17 @@ public class DataTests(ServerFixture server)
         client.UpdateObjectEx("Sales", "Customers", read);
         row = client.GetData("Sales", "Customers", "Id=20").Rows[0];
         Assert.Equal(["1.5", "2"], new[] { row["Balance"], row["Country"] });
+
+        // Saved without a photo: a definition object leaves it null, a new row leaves it and the date empty.
+        var noPhoto = client.GetObjectDef("Sales", "Customers");
+        noPhoto.SetValue("Id", 21);
+        noPhoto.SetValue("Name", null);
+        ((LantadexReferenceField)noPhoto.GetProperty("Country").GetValue(noPhoto)).Value = 3;
+        client.UpdateObject("Sales", "Customers", noPhoto);
+        var newRow = client.GetData("Sales", "Customers", "Id=1").NewRow();
+        (newRow["Id"], newRow["Name"], newRow["Country"], newRow["Active"], newRow["Balance"]) = ("22", "Lena Fischer", "2", true, "0");
+        client.UpdateObject("Sales", "Customers", newRow);
+        Assert.Equal(["", "Lena Fischer"], client.GetData("Sales", "Customers", "").Select("Id >= 21").Select(r => r["Name"]));
 
         var error = Assert.Throws<Exception>(() => client.UpdateObject("Sales", "Countries", new { Id = 4, Name = "France" }));
         Assert.Equal("ERROR: Countries is read-only", error.Message);

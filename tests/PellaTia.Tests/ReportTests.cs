@@ -81,6 +81,8 @@ public class ReportTests(ServerFixture server)
         Assert.Equal(["Zoom"], client.GetCustomButtonParams("Sales", "Customers", "Locate"));
         var locate = client.ExecuteCustomButton("Sales", "Customers", carlos, "Locate", [new LantadexFunctionParam { Name = "Zoom", Value = "12" }]);
         Assert.Equal((LantadexFunctionResultType.Map, "Carlos Garcia, Spain 12"), (locate.ResultType, locate.Content));
+        carlos.SetValue("Name", "Κάρλος Γκαρσία");
+        Assert.Equal("Dear Κάρλος Γκαρσία, welcome back", client.ExecuteCustomButton("Sales", "Customers", carlos, "Greet", [new LantadexFunctionParam { Name = "Message", Value = "welcome back" }]).Content);
     }
 
     [Fact]

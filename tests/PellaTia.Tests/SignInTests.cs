@@ -19,7 +19,8 @@ public class SignInTests(ServerFixture server)
     [Fact]
     public void AWrongPasswordThrows()
     {
-        Assert.Throws<HttpRequestException>(() => server.Client("demo", "wrong").ListProjects());
+        server.Client().ListProjects();
+        Assert.Throws<HttpRequestException>(() => new PellaTiaClient(server.Url, "demo", "wrong").ListProjects());
     }
 
     [Fact]

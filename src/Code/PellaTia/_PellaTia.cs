@@ -894,8 +894,6 @@ namespace PellaTia
                             if(i < aActionParam.LocalColumns.Count - 1)
                                 param += ",";
                         }
-                        
-                        break;
                     }
                 }              
 
@@ -1000,8 +998,6 @@ namespace PellaTia
                             if (i < aActionParam.LocalColumns.Count - 1)
                                 param += ",";
                         }
-
-                        break;
                     }
                 }
 
@@ -1157,7 +1153,7 @@ namespace PellaTia
             var ret = new MemoryStream();
             using (var client = new HttpClient())
             {
-                var url = $"/api/ai/GetAiReport?project={aProjectName}&accentColor={aAccentColor}&darkMode={aDarkMode}&paramType=1&prompt={aPrompt}";
+                var url = $"/api/ai/GetAiReport?project={aProjectName}&accentColor={aAccentColor}&darkMode={aDarkMode}&paramType=1&prompt={Uri.EscapeDataString(aPrompt)}";
                 var response = NetCore.GetProtectedResource(client, url);
                 try
                 {
@@ -1166,6 +1162,7 @@ namespace PellaTia
                     {
                         var bytes = items.First().FromBase64ToBytes();
                         ret.Write(bytes);
+                        ret.Position = 0;
                     }
                 }
                 catch (Exception ex)
@@ -1186,7 +1183,7 @@ namespace PellaTia
             }
             using (var client = new HttpClient())
             {
-                var url = $"/api/ai/GetAiReportAsHtml?project={aProjectName}&accentColor={aAccentColor}&darkMode={aDarkMode}&prompt={aPrompt}";
+                var url = $"/api/ai/GetAiReportAsHtml?project={aProjectName}&accentColor={aAccentColor}&darkMode={aDarkMode}&prompt={Uri.EscapeDataString(aPrompt)}";
                 var response = NetCore.GetProtectedResource(client, url);
                 try
                 {
@@ -1214,7 +1211,7 @@ namespace PellaTia
             var ret = new MemoryStream();
             using (var client = new HttpClient())
             {
-                var url = $"/api/ai/GetAiReportAsXls?project={aProjectName}&prompt={aPrompt}";
+                var url = $"/api/ai/GetAiReportAsXls?project={aProjectName}&prompt={Uri.EscapeDataString(aPrompt)}";
 
                 var response = NetCore.GetProtectedResource(client, url);
                 try
@@ -1224,6 +1221,7 @@ namespace PellaTia
                     {
                         var bytes = items.First().FromBase64ToBytes();
                         ret.Write(bytes);
+                        ret.Position = 0;
                     }
                 }
                 catch (Exception ex)
@@ -1251,7 +1249,7 @@ namespace PellaTia
                     asmName.Name = "DynAssembly";
 
                     AssemblyBuilder asmBuilder = AssemblyBuilder.
-                        DefineDynamicAssembly(asmName, AssemblyBuilderAccess.Run);
+                        DefineDynamicAssembly(asmName, AssemblyBuilderAccess.RunAndCollect);
 
                     ModuleBuilder module = asmBuilder.DefineDynamicModule("DynamicModule");
                     TypeBuilder myType = module.DefineType(aObjectName, TypeAttributes.Public);
@@ -1405,7 +1403,7 @@ namespace PellaTia
                     if(properties[i].PropertyType == typeof(byte[]))
                     {
                         byte[] bytes =(byte[])pval;
-                        val = "BLOB: " + Convert.ToBase64String(bytes);
+                        val = "BLOB: " + Convert.ToBase64String(bytes ?? []);
                     }
                     else if (properties[i].PropertyType == typeof(DateTime))
                     {
@@ -1417,7 +1415,7 @@ namespace PellaTia
                     }
                     else
                     {
-                        val = pval.ToString();
+                        val = pval?.ToString() ?? "";
                     }
                     props.Add(properties[i].Name, val);
 
@@ -1462,7 +1460,7 @@ namespace PellaTia
                     if (properties[i].PropertyType == typeof(byte[]))
                     {
                         byte[] bytes = (byte[])pval;
-                        val = "BLOB: " + Convert.ToBase64String(bytes);
+                        val = "BLOB: " + Convert.ToBase64String(bytes ?? []);
                     }
                     else if (properties[i].PropertyType == typeof(DateTime))
                     {
@@ -1474,7 +1472,7 @@ namespace PellaTia
                     }
                     else
                     {
-                        val = pval.ToString();
+                        val = pval?.ToString() ?? "";
                     }
                     props.Add(properties[i].Name, val);
 
@@ -1516,12 +1514,12 @@ namespace PellaTia
                 {
                     if(aDataRow.Table.Columns[i].DataType == typeof(byte[]))
                     {
-                        byte[] bytes = (byte[]) aDataRow[i];
+                        byte[] bytes = aDataRow[i] as byte[] ?? [];
                         val = "BLOB: " + Convert.ToBase64String(bytes);
                     }
                     else if(aDataRow.Table.Columns[i].DataType == typeof(DateTime))
                     {
-                        val = "DT: " + ((DateTime)aDataRow[i]).ToString("yyyy-MM-dd");
+                        val = "DT: " + (aDataRow[i] is DateTime dt ? dt.ToString("yyyy-MM-dd") : "");
                     }
                     else if(aDataRow.Table.Columns[i].DataType == typeof(bool))
                     {
@@ -1712,7 +1710,7 @@ namespace PellaTia
                 var objJson = JsonConvert.SerializeObject(aCurrentObject);
                 var objJson64 = objJson.ToBase64String();
 
-                var url = $"/api/action/ExecuteCustomButton?project={aProjectName}&obj={aObjectName}&ObjAsJson={objJson64}&CustomButton={aCustomButton}&ScriptParam={parameters}";
+                var url = $"/api/action/ExecuteCustomButton?project={aProjectName}&obj={aObjectName}&ObjAsJson={Uri.EscapeDataString(objJson64)}&CustomButton={aCustomButton}&ScriptParam={parameters}";
 
                 var response = NetCore.GetProtectedResource(client, url);
 
@@ -1797,7 +1795,7 @@ namespace PellaTia
             }
             using (var client = new HttpClient())
             {
-                var url = $"/api/filemedia/GetImageAsJson?project={aProjectName}&jsonTemplate={aTemplate.ToBase64String()}";
+                var url = $"/api/filemedia/GetImageAsJson?project={aProjectName}&jsonTemplate={Uri.EscapeDataString(aTemplate.ToBase64String())}";
                 var response = NetCore.PostProtectedResource(client, url, aBase64File);
                 try
                 {
@@ -1832,7 +1830,7 @@ namespace PellaTia
             }
             using (var client = new HttpClient())
             {
-                var url = $"/api/filemedia/GetPdfAsJson?project={aProjectName}&jsonTemplate={aTemplate.ToBase64String()}";
+                var url = $"/api/filemedia/GetPdfAsJson?project={aProjectName}&jsonTemplate={Uri.EscapeDataString(aTemplate.ToBase64String())}";
                 var response = NetCore.PostProtectedResource(client, url, aBase64File);
                 try
                 {
@@ -1866,7 +1864,7 @@ namespace PellaTia
             }
             using (var client = new HttpClient())
             {
-                var url = $"/api/filemedia/GetDocumentAsJson?project={aProjectName}&jsonTemplate={aTemplate.ToBase64String()}";
+                var url = $"/api/filemedia/GetDocumentAsJson?project={aProjectName}&jsonTemplate={Uri.EscapeDataString(aTemplate.ToBase64String())}";
                 
                 var response = NetCore.PostProtectedResource(client, url, aBase64File);
 
@@ -1919,7 +1917,7 @@ namespace PellaTia
                         break;
                 }
                 
-                var urlGet = $"/api/ai/CallOpenAi?prompt={aPrompt}&paramteres={engine}";
+                var urlGet = $"/api/ai/CallOpenAi?prompt={Uri.EscapeDataString(aPrompt)}&paramteres={engine}";
                 var urlPost = $"/api/ai/CallOpenAiMulti";
 
                 var response = "";
@@ -2065,7 +2063,7 @@ namespace PellaTia
 
         public void SaveAiReport(string aProject, string aCategory, LantadexAiReportLog aReport)
         {
-            var url = $"/api/ai/SaveAiReport?project={aProject}&prompt={aReport.Prompt}&category={aCategory}";
+            var url = $"/api/ai/SaveAiReport?project={aProject}&prompt={Uri.EscapeDataString(aReport.Prompt)}&category={Uri.EscapeDataString(aCategory)}";
             using (var client = new HttpClient())
             {
                 var response = NetCore.PostProtectedResource(client, url, aReport.Query);                
@@ -2085,13 +2083,13 @@ namespace PellaTia
                 switch(aReportType)
                 {
                     case LantadexAiReportType.Pdf:
-                        url = $"/api/ai/GetSavedAiReport?project={aProject}&accentColor={aAccentColor}&darkMode={aDarkMode}&prompt={aPrompt}";
+                        url = $"/api/ai/GetSavedAiReport?project={aProject}&accentColor={aAccentColor}&darkMode={aDarkMode}&prompt={Uri.EscapeDataString(aPrompt)}";
                         break;
                     case LantadexAiReportType.Html:
-                        url = $"/api/ai/GetSavedAiReportAsHtml?project={aProject}&accentColor={aAccentColor}&darkMode={aDarkMode}&prompt={aPrompt}";
+                        url = $"/api/ai/GetSavedAiReportAsHtml?project={aProject}&accentColor={aAccentColor}&darkMode={aDarkMode}&prompt={Uri.EscapeDataString(aPrompt)}";
                         break;
                     case LantadexAiReportType.Xlsx:
-                        url = $"/api/ai/GetSavedAiReportAsXlx?project={aProject}&accentColor={aAccentColor}&darkMode={aDarkMode}&prompt={aPrompt}";
+                        url = $"/api/ai/GetSavedAiReportAsXlx?project={aProject}&accentColor={aAccentColor}&darkMode={aDarkMode}&prompt={Uri.EscapeDataString(aPrompt)}";
                         break;
                 }
                 var response = NetCore.GetProtectedResource(client, url);
@@ -2102,6 +2100,7 @@ namespace PellaTia
                     {
                         var bytes = items.First().FromBase64ToBytes();
                         ret.Write(bytes);
+                        ret.Position = 0;
                     }
                 }
                 catch (Exception ex)
@@ -2135,7 +2134,7 @@ namespace PellaTia
 
         public void RenameAiReport(string aProject, string aPrompt, string aNewPrompt)
         {
-            var url = $"/api/ai/RenameAiReport?project={aProject}&prompt={aPrompt}&promptNew={aNewPrompt}";
+            var url = $"/api/ai/RenameAiReport?project={aProject}&prompt={Uri.EscapeDataString(aPrompt)}&promptNew={Uri.EscapeDataString(aNewPrompt)}";
             using (var client = new HttpClient())
             {
                 var response = NetCore.GetProtectedResource(client, url);
@@ -2148,7 +2147,7 @@ namespace PellaTia
 
         public void DeleteAiReport(string aProject, string aPrompt, string aNewPrompt)
         {
-            var url = $"/api/ai/DeleteAiReport?project={aProject}&prompt={aPrompt}";
+            var url = $"/api/ai/DeleteAiReport?project={aProject}&prompt={Uri.EscapeDataString(aPrompt)}";
             using (var client = new HttpClient())
             {
                 var response = NetCore.GetProtectedResource(client, url);

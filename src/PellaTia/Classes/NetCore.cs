@@ -22,7 +22,7 @@ public static string Username;
         public static void Authenticate(System.Net.Http.HttpClient client)
         {
            
-            if (!string.IsNullOrEmpty(token)&&_U==Username)
+            if (!string.IsNullOrEmpty(token)&&_U==Username&&_P==Password)
             {
                 return; // Token already available
             }
@@ -64,7 +64,7 @@ public static string Username;
     if (content != null)
         {
          
-            var strContent="\""+content+"\"";
+            var strContent=JsonConvert.SerializeObject(content);
             request.Content = new StringContent(strContent, Encoding.UTF8, "application/json");
         }
     // Include the token in the X-API-KEY header
