@@ -25,8 +25,8 @@ namespace PellaTia
             MemoryStream stream = null;
             try
             {
-                var imageBytes = Convert.FromBase64String(base64String);
-                stream = new MemoryStream(imageBytes);
+                var bytes = Convert.FromBase64String(base64String);
+                stream = new MemoryStream(bytes);
             }
             catch(Exception ex)
             {
@@ -37,8 +37,8 @@ namespace PellaTia
 
         private string StringFromBase64(string base64String)
         {
-            var imageBytes = Convert.FromBase64String(base64String);
-            return System.Text.Encoding.UTF8.GetString(imageBytes);
+            var bytes = Convert.FromBase64String(base64String);
+            return System.Text.Encoding.UTF8.GetString(bytes);
         }
 
         public static void AddMultipart(string content, MultipartFormDataContent hContent)
@@ -278,8 +278,8 @@ namespace PellaTia
                         first = item.AsEnumerable();
                         for (var i = 0; i < first.Count(); i++)
                         {
-                            var val2 = first.ElementAt(i);
-                            val = val2.First != null ? val2.First.Value<object>() : "";
+                            var cell = first.ElementAt(i);
+                            val = cell.First != null ? cell.First.Value<object>() : "";
                             if (val != null)
                             {
                                 valTyped = val.ToString();
@@ -515,8 +515,8 @@ namespace PellaTia
                         first = item.AsEnumerable();
                         for (var i = 0; i < first.Count(); i++)
                         {
-                            var val2 = first.ElementAt(i);
-                            val = val2.First != null ? val2.First.Value<object>() : "";
+                            var cell = first.ElementAt(i);
+                            val = cell.First != null ? cell.First.Value<object>() : "";
                             if (val != null)
                             {
                                 valTyped = val.ToString();
@@ -720,13 +720,13 @@ namespace PellaTia
                                 case "Image":
                                     if (val.StartsWith("BLOB:"))
                                     {
-                                        var parts2 = val.Split(":");
-                                        if (parts2.Length > 0)
+                                        var parts = val.Split(":");
+                                        if (parts.Length > 0)
                                         {
 
                                             try
                                             {
-                                                action.Image = parts2[1];
+                                                action.Image = parts[1];
                                             }
                                             catch (Exception ex)
                                             {
@@ -818,8 +818,8 @@ namespace PellaTia
                         first = item.AsEnumerable();
                         for (var i = 0; i < first.Count(); i++)
                         {
-                            var val2 = first.ElementAt(i);
-                            val = val2.First != null ? val2.First.Value<object>() : "";
+                            var cell = first.ElementAt(i);
+                            val = cell.First != null ? cell.First.Value<object>() : "";
                             if (val != null)
                             {
                                 valTyped = val.ToString();
@@ -1309,25 +1309,25 @@ namespace PellaTia
 
                             MethodBuilder getMethod = myType.DefineMethod("get_" + name, MethodAttributes.SpecialName | MethodAttributes.HideBySig | MethodAttributes.Public, protoType, Type.EmptyTypes);
                             
-                            ILGenerator numberGetIL = getMethod.GetILGenerator();
+                            ILGenerator getIL = getMethod.GetILGenerator();
 
-                            numberGetIL.Emit(OpCodes.Ldarg_0);
+                            getIL.Emit(OpCodes.Ldarg_0);
 
-                            numberGetIL.Emit(OpCodes.Ldfld, myField);
+                            getIL.Emit(OpCodes.Ldfld, myField);
 
-                            numberGetIL.Emit(OpCodes.Ret);
+                            getIL.Emit(OpCodes.Ret);
 
                             MethodBuilder setMethod = myType.DefineMethod("set_" + name, MethodAttributes.SpecialName | MethodAttributes.HideBySig | MethodAttributes.Public, null, new[] { protoType });
                             
-                            ILGenerator numberSetIL = setMethod.GetILGenerator();
+                            ILGenerator setIL = setMethod.GetILGenerator();
 
-                            numberSetIL.Emit(OpCodes.Ldarg_0);
+                            setIL.Emit(OpCodes.Ldarg_0);
 
-                            numberSetIL.Emit(OpCodes.Ldarg_1);
+                            setIL.Emit(OpCodes.Ldarg_1);
 
-                            numberSetIL.Emit(OpCodes.Stfld, myField);
+                            setIL.Emit(OpCodes.Stfld, myField);
 
-                            numberSetIL.Emit(OpCodes.Ret);
+                            setIL.Emit(OpCodes.Ret);
 
                             myProperty.SetGetMethod(getMethod);
                             myProperty.SetSetMethod(setMethod);
@@ -1612,22 +1612,22 @@ namespace PellaTia
 
                 try
                 {
-                    var resp2 = response.Replace("[\"", "[").Replace("]\"", "]").Replace("\"", "").Replace("'","\"");
-                    if (resp2.StartsWith("MAP:"))
+                    var text = response.Replace("[\"", "[").Replace("]\"", "]").Replace("\"", "").Replace("'","\"");
+                    if (text.StartsWith("MAP:"))
                     {
                         ret.ResultType = LantadexFunctionResultType.Map;
-                        ret.Content = resp2.Split("MAP:")[1];
+                        ret.Content = text.Split("MAP:")[1];
                     }
-                    else if (resp2.StartsWith("BROWSE:"))
+                    else if (text.StartsWith("BROWSE:"))
                     {
                         ret.ResultType = LantadexFunctionResultType.Browse;
-                        ret.Content = resp2.Split("BROWSE:")[1];
+                        ret.Content = text.Split("BROWSE:")[1];
                     }
 
-                    else if (resp2.StartsWith("DATA:"))
+                    else if (text.StartsWith("DATA:"))
                     {
                         ret.ResultType = LantadexFunctionResultType.Data;
-                        ret.Content = resp2.Split("DATA:")[1].FromBase64StringToString();
+                        ret.Content = text.Split("DATA:")[1].FromBase64StringToString();
                         try
                         {
                             ret.ContentObjects = JsonConvert.DeserializeObject<List<object>>(ret.Content);
@@ -1637,10 +1637,10 @@ namespace PellaTia
                             ret.ContentObjects = new List<object>();
                         }
                     }
-                    else if (resp2.StartsWith("HTML:"))
+                    else if (text.StartsWith("HTML:"))
                     {
                         ret.ResultType = LantadexFunctionResultType.HTML;
-                        var parts = resp2.Substring(5);
+                        var parts = text.Substring(5);
                         try
                         {
                             parts = StringFromBase64(parts);
@@ -1653,7 +1653,7 @@ namespace PellaTia
                     else
                     {
                         ret.ResultType = LantadexFunctionResultType.Message;
-                        ret.Content = resp2;
+                        ret.Content = text;
                     }
                 }
                 catch (Exception ex)
@@ -1716,28 +1716,28 @@ namespace PellaTia
 
                 try
                 {
-                    var resp2 = response.Replace("[", "").Replace("]", "").Replace("\"","");
-                    if (resp2.StartsWith("MAP:"))
+                    var text = response.Replace("[", "").Replace("]", "").Replace("\"","");
+                    if (text.StartsWith("MAP:"))
                     {
                         ret.ResultType = LantadexFunctionResultType.Map;
-                        ret.Content = resp2.Split("MAP:")[1];
+                        ret.Content = text.Split("MAP:")[1];
                     }
-                    else if (resp2.StartsWith("BROWSE:"))
+                    else if (text.StartsWith("BROWSE:"))
                     {
                         ret.ResultType = LantadexFunctionResultType.Browse;
-                        ret.Content = resp2.Split("BROWSE:")[1];
+                        ret.Content = text.Split("BROWSE:")[1];
                     }
-                    else if (resp2.StartsWith("DATA:"))
+                    else if (text.StartsWith("DATA:"))
                     {
                         ret.ResultType = LantadexFunctionResultType.Data;
-                        ret.Content = resp2.Split("DATA:")[1].FromBase64StringToString();
+                        ret.Content = text.Split("DATA:")[1].FromBase64StringToString();
 
                         var obj = JsonConvert.DeserializeObject<object>(ret.Content);
                     }
                     else
                     {
                         ret.ResultType = LantadexFunctionResultType.Message;
-                        ret.Content = resp2;
+                        ret.Content = text;
                     }
                 }
                 catch (Exception ex)
@@ -2222,10 +2222,10 @@ namespace PellaTia
                     var items = JsonConvert.DeserializeObject<string[]>(response);
                     foreach(var item in items)
                     {
-                        var not = new LantadexNotification();
-                        not.NotificationMessage = item.Split('|')[0].FromBase64StringToString();
-                        not.NotificationDate = DateTime.Parse(item.Split('|')[1]);
-                        ret.Add(not);
+                        var notification = new LantadexNotification();
+                        notification.NotificationMessage = item.Split('|')[0].FromBase64StringToString();
+                        notification.NotificationDate = DateTime.Parse(item.Split('|')[1]);
+                        ret.Add(notification);
                     }
                 }
                 catch (Exception ex)
@@ -2248,10 +2248,10 @@ namespace PellaTia
                     var items = JsonConvert.DeserializeObject<string[]>(response);
                     foreach (var item in items)
                     {
-                        var not = new LantadexNotification();
-                        not.NotificationMessage = item.Split('|')[0].FromBase64StringToString();
-                        not.NotificationDate = DateTime.Parse(item.Split('|')[1]);
-                        ret.Add(not);
+                        var notification = new LantadexNotification();
+                        notification.NotificationMessage = item.Split('|')[0].FromBase64StringToString();
+                        notification.NotificationDate = DateTime.Parse(item.Split('|')[1]);
+                        ret.Add(notification);
                     }
                 }
                 catch (Exception ex)

@@ -9,9 +9,9 @@ namespace PellaTia.Classes
 {
     public static class NetCore
     {
-      public static string _U;
+      public static string _TokenUsername;
 
-public static string _P;
+public static string _TokenPassword;
 public static string Username;
     public static string Password;
     
@@ -22,7 +22,7 @@ public static string Username;
         public static void Authenticate(System.Net.Http.HttpClient client)
         {
            
-            if (!string.IsNullOrEmpty(token)&&_U==Username&&_P==Password)
+            if (!string.IsNullOrEmpty(token)&&_TokenUsername==Username&&_TokenPassword==Password)
             {
                 return; // Token already available
             }
@@ -40,8 +40,8 @@ public static string Username;
                 
                 token = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
 
-                _U = Username;
-                _P = Password;
+                _TokenUsername = Username;
+                _TokenPassword = Password;
             }
             finally
             {
