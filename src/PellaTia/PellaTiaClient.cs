@@ -51,7 +51,6 @@ namespace PellaTia
             var ret = new LantadexUserInfo();
             using (var client = new HttpClient())
             {
-                var url = $"/GetUserInfo";
                 var response = NetCore.GetProtectedResource(client, "/api/user/GetUserInfo");
                 try
                 {
@@ -339,7 +338,6 @@ namespace PellaTia
 
                 DataTableReader reader = tbl.CreateDataReader();
                 object val = null;
-                string name = "";
                 List<int> propsIndex = new List<int>();
                 List<int> fieldsIndex = new List<int>();
                 for(var i =0; i < props.Count; i++)
@@ -360,7 +358,6 @@ namespace PellaTia
                     var obj = Activator.CreateInstance<TObject>();
                     for (var i = 0;i< reader.FieldCount; i++)
                     {
-                        name = reader.GetName(i);
                         val = reader.GetValue(i);
                         ind = fieldsIndex.IndexOf(i);
                         
@@ -413,7 +410,6 @@ namespace PellaTia
 
                 DataTableReader reader = tbl.CreateDataReader();
                 object val = null;
-                string name = "";
                 List<int> propsIndex = new List<int>();
                 List<int> fieldsIndex = new List<int>();
                 for (var i = 0; i < props.Count; i++)
@@ -434,7 +430,6 @@ namespace PellaTia
                     var obj = Activator.CreateInstance(objDef.GetType());
                     for (var i = 0; i < reader.FieldCount; i++)
                     {
-                        name = reader.GetName(i);
                         val = reader.GetValue(i);
                         ind = fieldsIndex.IndexOf(i);
 
@@ -626,7 +621,6 @@ namespace PellaTia
 
                 var url = $"/api/data/GetParamWithData?project={aProjectName}&obj={aObjectName}";
                 
-                var val = "";
                 var response = NetCore.GetProtectedResource(client, url);
 
                 try
@@ -909,7 +903,6 @@ namespace PellaTia
                 DataTableReader reader = tbl.CreateDataReader();
 
                 object val2 = null;
-                name = "";
                 List<int> propsIndex = new List<int>();
                 List<int> fieldsIndex = new List<int>();
                 for (var i = 0; i < props.Count; i++)
@@ -930,7 +923,6 @@ namespace PellaTia
                     var obj = Activator.CreateInstance<TObject>();
                     for (var i = 0; i < reader.FieldCount; i++)
                     {
-                        name = reader.GetName(i);
                         val2 = reader.GetValue(i);
                         ind = fieldsIndex.IndexOf(i);
 
@@ -1014,7 +1006,6 @@ namespace PellaTia
                 DataTableReader reader = tbl.CreateDataReader();
 
                 object val2 = null;
-                name = "";
                 List<int> propsIndex = new List<int>();
                 List<int> fieldsIndex = new List<int>();
                 for (var i = 0; i < props.Count; i++)
@@ -1035,7 +1026,6 @@ namespace PellaTia
                     var obj = Activator.CreateInstance(objDef.GetType());
                     for (var i = 0; i < reader.FieldCount; i++)
                     {
-                        name = reader.GetName(i);
                         val2 = reader.GetValue(i);
                         ind = fieldsIndex.IndexOf(i);
 
@@ -1244,7 +1234,6 @@ namespace PellaTia
                 {
 
                     var data = JsonConvert.DeserializeObject<JObject>(response);
-                    AppDomain myDomain = AppDomain.CurrentDomain;
                     AssemblyName asmName = new AssemblyName();
                     asmName.Name = "DynAssembly";
 
@@ -2160,7 +2149,6 @@ namespace PellaTia
 
         public void UploadExcelForAi(string aBase64File, string aNewObjectName) 
         {
-            var ret = "";            
             var uinfo = GetUserInfo();
           
             using (var client = new HttpClient())
@@ -2264,7 +2252,6 @@ namespace PellaTia
 
         public void NewNotification(string Body)
         {
-            var ret = "";
             var uinfo = GetUserInfo();
 
             using (var client = new HttpClient())
@@ -2282,8 +2269,6 @@ namespace PellaTia
                         {
                             throw new Exception(item);
                         }
-
-                        ret = item;
                     }
                 }
                 catch (Exception ex)
