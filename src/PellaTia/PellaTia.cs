@@ -3,12 +3,6 @@
 using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
-using System.ComponentModel.Design;
-
-#endregion
-
-#region Using Directives
-
 using System.IO;
 using System.IO.Compression;
 using System.Net.Http;
